@@ -1,0 +1,268 @@
+using System;
+using WebProcessor;
+using CommonLib;
+using System.Collections.Generic;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.IO;
+
+namespace ParserLib.VideoHosts
+{
+    /// <summary>
+    /// Parses a Pandora TV page by querying the player endpoint with the user and program ids taken
+    /// from the page URL.
+    /// </summary>
+    class Pandora : IVideoHoster
+    {
+        private class QualityUrlProperties
+        {
+            private string url;
+            private string quality;
+
+            public string Url
+            {
+                get
+                {
+                    return url;
+                }
+            }
+
+            public string Quality
+            {
+                get
+                {
+                    return quality;
+                }
+            }
+
+            public QualityUrlProperties(string url, string quality)
+            {
+                this.url = url;
+                this.quality = quality;
+            }
+        }
+
+        /// <summary>
+        /// Unlike the other hosts this uses WebRequest directly, so the proxy and cookies in mInfo
+        /// are not applied to the query.
+        /// </summary>
+        public void parse(ref MediaInfo mInfo)
+        {
+            string userid = "";
+            string prgid = "";
+            // Each id is kept as a whole "name=value" pair so it can be placed straight into the
+            // query string.
+            ParseUrl(mInfo.PageUrl, ref userid, ref prgid);
+            string request = GetRequest(userid, prgid);
+            mInfo.Title = GetTitle(request);
+
+            string thumbnail = string.Empty;
+            WebParser.getHtmlElement(request, "thumbnail\"\t\t\t: \"", "\"", out thumbnail);
+            if( !String.IsNullOrEmpty( thumbnail ))
+            {
+                mInfo.ThumbUrl = thumbnail;
+            }
+            List<string> qualityUrls = GetQualityUrls(request);
+
+            foreach (string url in qualityUrls)
+            {
+                CommonLib.QualityInfo videoQi = new CommonLib.QualityInfo();
+                videoQi.ContainetType = CommonLib.ContainerType.FLV;
+                // The order matters: a URL matching more than one marker takes the first match,
+                // and "vld" is tested only after "sd".
+                if (url.Contains("hd"))
+                {
+                    videoQi.QualityType = "HD";
+                }
+                else if (url.Contains("sd"))
+                {
+                    videoQi.QualityType = "High";
+                }
+                else if (url.Contains("vld"))
+                {
+                    videoQi.QualityType = "Medium";
+                }
+                else
+                {
+                    videoQi.QualityType = "Normal";
+                }
+                videoQi.MediaUrl = url;
+                mInfo.QualityInfos.Add(videoQi);
+            }
+
+            foreach (CommonLib.QualityInfo qInfo in mInfo.QualityInfos)
+            {
+                if (string.IsNullOrEmpty(qInfo.MediaUrl))
+                {
+                    mInfo.QualityInfos.Remove(qInfo);
+                    break;
+                }
+
+                int res = 0;
+                if (DownloadProcessor.getMediaSize(
+                    qInfo.MediaUrl,
+                    mInfo.Proxy.ProxyUrl,
+                    mInfo.Proxy.ProxyLogin,
+                    mInfo.Proxy.ProxyPassword,
+                    mInfo.Cookie.Cookies,
+                    out res))
+                {
+                    qInfo.FileSize = res;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Leaves userid or prgid unchanged when the URL lacks the matching parameter; the last
+        /// matching part wins.
+        /// </summary>
+        private void ParseUrl(string url, ref string userid, ref string prgid)
+        {
+            string[] parts = url.Split(new char[] { '?', '&' });
+            foreach( string part in parts )
+            {
+                if (part.Contains("ch_userid"))
+                {
+                    userid = part;
+                }
+                if (part.Contains("prgid"))
+                {
+                    prgid = part;
+                }
+            }
+        }
+
+        private string GetRequest(string userid, string prgid)
+        {
+            WebRequest req = System.Net.WebRequest.Create("http://channel.pandora.tv/video/php/php.player.query.php?"
+                + prgid + "&" + userid + "&HIT=off&player=channel&count=on&dummy=70615");
+            WebResponse resp = req.GetResponse();
+            Stream resStream = resp.GetResponseStream();
+            StreamReader reader = new StreamReader(resStream);
+            // Returns the whole player response text; the reader and response are not disposed
+            // here.
+            return reader.ReadToEnd();
+        }
+
+        private List<string> GetQualityUrls(string request)
+        {
+            List<QualityUrlProperties> qualityUrlProps = GetQualityUrlProperties(request);
+            List<string> qualityUrls = new List<string>();
+            qualityUrlProps.ForEach(q =>
+            {
+                string url = MakeQualityUrl(request, q);
+                qualityUrls.Add(url);
+            });
+            return qualityUrls;
+        }
+
+        private List<QualityUrlProperties> GetQualityUrlProperties(string request)
+        {
+            // Takes everything after the "limelight" key and its colon, then the first {...} body,
+            // whose comma-separated "a":"b" pairs describe the qualities.
+            string s = Regex.Match(request, @".*?\""limelight\"".*?:(.+)", RegexOptions.Singleline).Groups[1].ToString();
+            s = s.Split(new char[] { '{', '}' })[1];
+            string[] urlProps = s.Split(',');
+
+            List<QualityUrlProperties> qualityUrlProps = new List<QualityUrlProperties>();
+            foreach (string urlProp in urlProps)
+            {
+                // For a pair "sd":"x", index 1 is sd and index 3 is x; quality is passed as the
+                // constructor's url argument and url as its quality argument, so Url holds the
+                // name before the colon.
+                string quality = urlProp.Split('\"')[3];
+                string url = urlProp.Split('\"')[1];
+                qualityUrlProps.Add(new QualityUrlProperties(quality, url));
+            }
+
+            return qualityUrlProps;
+        }
+
+        private string MakeQualityUrl(string request, QualityUrlProperties qProp)
+        {
+            string urlBase = GetUrlBase(request);
+            UpdateUrlBase(ref urlBase, qProp);
+            // The same base is rebuilt for every quality, so GetUrlBase runs once per entry.
+            return urlBase + qProp.Url + "&ms=0";
+        }
+
+        /// <summary>
+        /// Test order matters: "hd" is checked before "vld" and "sd", and a base with none of them
+        /// defaults to "flv".
+        /// </summary>
+        private string GetDefaultQuality(string urlBase)
+        {
+            if (urlBase.Contains("hd"))
+            {
+                return "hd";
+            }
+            else if (urlBase.Contains("vld"))
+            {
+                return "vld";
+            }
+            else if (urlBase.Contains("sd"))
+            {
+                return "sd";
+            }
+            else
+            {
+                return "flv";
+            }
+        }
+
+        private string GetUrlBase(string request)
+        {
+            // Takes the first quoted value after the "vodUrl" key, up to the "filesize" key, and
+            // appends '?' so the quality part becomes the query.
+            string s = Regex.Match(request, @".*?\""vodUrl\"".*?:(.+)\""filesize\""", RegexOptions.Singleline).Groups[1].ToString();
+            string[] url = s.Split('\"');
+            string urlBase = url[1] + "?";
+            // Prefixes the host with the trans-idx.tvii.com path by rewriting the scheme prefix;
+            // only plain http URLs are changed.
+            return urlBase.Replace("http://", "http://trans-idx.tvii.com/");
+        }
+
+        private string GetTitle(string request)
+        {
+            // The title is unescaped before splitting, so an escaped quote inside it would cut the
+            // title short.
+            string s = Regex.Match(request, @".*?\""vodTitle\"".*?:(.+)\""thumbnail\""", RegexOptions.Singleline).Groups[1].ToString();
+            s = Uri.UnescapeDataString(s);
+            return s.Split('\"')[1];
+        }
+
+        private void UpdateUrlBase(ref string urlBase, QualityUrlProperties qProp)
+        {
+            string defaultQuality = GetDefaultQuality(urlBase);
+
+            // flvcdn2 is checked first because replacing "flvcdn" would also match inside
+            // "flvcdn2" and leave a stray 2.
+            if (urlBase.Contains("flvcdn2"))
+            {
+                if (qProp.Quality == defaultQuality)
+                {
+                    urlBase = urlBase.Replace("flvcdn2", "flvorgx2");
+                }
+                else
+                {
+                    urlBase = urlBase.Replace("flvcdn2", "flvchmt2");
+                }
+            }
+            else
+            {
+                if (qProp.Quality == defaultQuality)
+                {
+                    urlBase = urlBase.Replace("flvcdn", "flvorgx");
+                }
+                else
+                {
+                    urlBase = urlBase.Replace("flvcdn", "flvchmt");
+                }
+            }
+
+            // Swaps the default quality's path segment for the requested one; when they are equal
+            // the base is unchanged.
+            urlBase = urlBase.Replace("/" + defaultQuality + "/", "/" + qProp.Quality + "/");
+        }
+    }
+}
