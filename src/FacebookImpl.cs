@@ -64,7 +64,7 @@ namespace ParserLib.VideoHosts
                 if (!string.IsNullOrEmpty(aSource) && aSource.Contains("youtube"))
                 {
                     string appImgSrc = null;
-                    if (WebParser.getHtmlElement(aSource, "<img src=\"", "\"", out appImgSrc))
+                    if (WebParser.getHtmlElement(aSource, "<img src=\"", "\"", ref appImgSrc))
                     {
                         if (!string.IsNullOrEmpty(appImgSrc) && appImgSrc.Contains("youtube"))
                         {
@@ -123,7 +123,7 @@ namespace ParserLib.VideoHosts
             }
             
             string vTitle = null;
-            WebParser.getHtmlElement(source, "id=\"pageTitle\">", "</title>", out vTitle);
+            WebParser.getHtmlElement(source, "id=\"pageTitle\">", "</title>", ref vTitle);
             if (!string.IsNullOrEmpty(vTitle))
             {
                 vTitle = decString(vTitle);
@@ -134,7 +134,7 @@ namespace ParserLib.VideoHosts
 
             string vDuration = null;
             // The plain form holds whole seconds; Convert.ToInt32 throws on a non-numeric value.
-            isExist = WebParser.getHtmlElement(source, "\"video_duration\",\"", "\"", out vDuration);
+            isExist = WebParser.getHtmlElement(source, "\"video_duration\",\"", "\"", ref vDuration);
             if( isExist && !string.IsNullOrEmpty(vDuration) )
             {
                 mInfo.Duration = Convert.ToInt32(vDuration);
@@ -143,13 +143,13 @@ namespace ParserLib.VideoHosts
             {
                 // Fallback: the value sits escaped between video_duration and rotation. After
                 // unescaping, the text between the first ':' and ',' is passed to totalSeconds.
-                isExist = WebParser.getHtmlElement(source, "video_duration", "rotation", out vDuration);
+                isExist = WebParser.getHtmlElement(source, "video_duration", "rotation", ref vDuration);
                 if( !string.IsNullOrEmpty(vDuration) )
                 {
                     vDuration = DecodeEncodedNonAsciiCharacters(vDuration);
                     vDuration = Uri.UnescapeDataString(vDuration);
 
-                    WebParser.getHtmlElement(vDuration, ":", ",", out vDuration);
+                    WebParser.getHtmlElement(vDuration, ":", ",", ref vDuration);
                     if( !string.IsNullOrEmpty(vDuration) )
                     {
                         mInfo.Duration = (int)WebParser.totalSeconds(vDuration);
@@ -159,7 +159,7 @@ namespace ParserLib.VideoHosts
             
 
             string vThumb = null;
-            isExist = WebParser.getHtmlElement(source, "\"thumbnail_src\",\"", "\"", out vThumb);
+            isExist = WebParser.getHtmlElement(source, "\"thumbnail_src\",\"", "\"", ref vThumb);
             if ( isExist && !string.IsNullOrEmpty(vThumb) )
             {
                 vThumb = decodeFuckingFacebookEncoding(vThumb);
@@ -167,7 +167,7 @@ namespace ParserLib.VideoHosts
             }
             else
             {
-                isExist = WebParser.getHtmlElement(source, "thumbnail_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", out vThumb);
+                isExist = WebParser.getHtmlElement(source, "thumbnail_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", ref vThumb);
                 if (!string.IsNullOrEmpty(vThumb))
                 {
                     mInfo.ThumbUrl = decodeFuckingFacebookEncoding(vThumb);
@@ -176,16 +176,16 @@ namespace ParserLib.VideoHosts
 
             string mediapage = null;
 
-            isExist = WebParser.getHtmlElement(source, "sd_src%22%3A%22", "%22%2C%22", out mediapage);
+            isExist = WebParser.getHtmlElement(source, "sd_src%22%3A%22", "%22%2C%22", ref mediapage);
             if (isExist == false)
             {
-                isExist = WebParser.getHtmlElement(source, "sd_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", out mediapage);
+                isExist = WebParser.getHtmlElement(source, "sd_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", ref mediapage);
                 if (isExist == false)
                 {
                     // With no SD link, a login form action on the page means sign-in is needed.
                     // Any other layout fails with a generic Exception.
                     bool needLogin = false;
-                    isExist = WebParser.isExpressionExist(source, needLoginStr, out needLogin);
+                    isExist = WebParser.isExpressionExist(source, needLoginStr, ref needLogin);
                     if (needLogin)
                         throw new NeedLoginException();
 
@@ -206,10 +206,10 @@ namespace ParserLib.VideoHosts
             mInfo.QualityInfos.Add(qInfoLow);
 
             string mediapageHigh = null;
-            isExist = WebParser.getHtmlElement(source, "hd_src%22%3A%22", "%22%2C%22", out mediapageHigh);
+            isExist = WebParser.getHtmlElement(source, "hd_src%22%3A%22", "%22%2C%22", ref mediapageHigh);
             if (isExist == false)
             {
-                isExist = WebParser.getHtmlElement(source, "hd_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", out mediapageHigh);
+                isExist = WebParser.getHtmlElement(source, "hd_src\\u002522\\u00253A\\u002522", "\\u002522\\u00252C\\u002522", ref mediapageHigh);
             }
             if (!string.IsNullOrEmpty(mediapageHigh))
             {
@@ -238,7 +238,7 @@ namespace ParserLib.VideoHosts
                     mInfo.Proxy.ProxyLogin, 
                     mInfo.Proxy.ProxyPassword, 
                     mInfo.Cookie.Cookies, 
-                    out size))
+                    ref size))
                 {
                     qInfo.FileSize = size;
                 }

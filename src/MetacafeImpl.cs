@@ -43,7 +43,7 @@ namespace ParserLib.VideoHosts
             if (pageSource.Contains("youtube") && pageSource.Contains("var itemID = 'yt-"))
             {
 				string ID = string.Empty;
-				WebParser.getHtmlElement(pageSource, "var itemID = 'yt-", "'", out ID);
+				WebParser.getHtmlElement(pageSource, "var itemID = 'yt-", "'", ref ID);
                 if (!string.IsNullOrEmpty(ID))
                 {
                     mInfo.RedirectUrl = "http://www.youtube.com/watch?v=" + ID;
@@ -64,16 +64,16 @@ namespace ParserLib.VideoHosts
                 // gets no title or qualities for them.
                 if (!pageSource.Contains("<a class=\"ga SubmitterClick\" href=\"/movieclips/\" title=\"MovieClips.com\">MovieClips.com</a>"))
                 {
-                    WebParser.getHtmlElement(pageSource, "itemTitle\":\"", "\"", out title);
+                    WebParser.getHtmlElement(pageSource, "itemTitle\":\"", "\"", ref title);
                     // Falls back to the HTML title when the JSON itemTitle field is absent.
                     if (string.IsNullOrEmpty(title))
-                        WebParser.getHtmlElement(pageSource, "<title>", "</title>", out title);
+                        WebParser.getHtmlElement(pageSource, "<title>", "</title>", ref title);
                     mInfo.Title = title;
 
-                    WebParser.getHtmlElement(pageSource, "duration=", "&LEID", out duration);
+                    WebParser.getHtmlElement(pageSource, "duration=", "&LEID", ref duration);
                     mInfo.Duration = (int)WebParser.totalSeconds(duration);
 
-                    WebParser.getHtmlElement(pageSource, "link rel=\"image_src\" href=\"", "\"", out thumbnail);
+                    WebParser.getHtmlElement(pageSource, "link rel=\"image_src\" href=\"", "\"", ref thumbnail);
                     mInfo.ThumbUrl = thumbnail;
 
                     string key = string.Empty;
@@ -81,15 +81,15 @@ namespace ParserLib.VideoHosts
 
                     // Two page layouts exist: when "mediaURL=" is not followed by "&gdaKey", the
                     // media data is a hex-encoded JSON block decoded below.
-                    if (!WebParser.getHtmlElement(pageSource, "mediaURL=", "&gdaKey", out mediaUri))
+                    if (!WebParser.getHtmlElement(pageSource, "mediaURL=", "&gdaKey", ref mediaUri))
                     {
-                        WebParser.getHtmlElement(pageSource, "mediaURL", "&post", out mediaUri);
-                        HexProcessor.fromUTF8toString(mediaUri, out mediaUri);
+                        WebParser.getHtmlElement(pageSource, "mediaURL", "&post", ref mediaUri);
+                        HexProcessor.fromUTF8toString(mediaUri, ref mediaUri);
                         string regURI = string.Empty;
-                        WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", out regURI);
+                        WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", ref regURI);
 
                         string regKey = string.Empty;
-                        WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", out regKey);
+                        WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", ref regKey);
 
                         if (!string.IsNullOrEmpty(regURI) && !string.IsNullOrEmpty(regKey))
                         {
@@ -104,16 +104,16 @@ namespace ParserLib.VideoHosts
                         }
 
                         bool hdExist = false;
-                        WebParser.isExpressionExist(mediaUri, "highDefinitionMP4", out hdExist);
+                        WebParser.isExpressionExist(mediaUri, "highDefinitionMP4", ref hdExist);
 
                         if (hdExist)
                         {
                             // Cuts mediaUri down to the text after the HD marker so the same
                             // ItemFiles and key searches now hit the HD entry instead of the first
                             // one.
-                            WebParser.getHtmlElement(mediaUri, "highDefinitionMP4\"", null, out mediaUri);
-                            WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", out regURI);
-                            WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", out regKey);
+                            WebParser.getHtmlElement(mediaUri, "highDefinitionMP4\"", null, ref mediaUri);
+                            WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", ref regURI);
+                            WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", ref regKey);
 
                             if (!string.IsNullOrEmpty(regURI) && !string.IsNullOrEmpty(regKey))
                             {
@@ -130,10 +130,10 @@ namespace ParserLib.VideoHosts
                     }
                     else
                     {
-                        HexProcessor.fromUTF8toString(mediaUri, out mediaUri);
+                        HexProcessor.fromUTF8toString(mediaUri, ref mediaUri);
                         // In this layout the key follows "&gdaKey=" in the page itself and is
                         // appended as the __gda__ query value.
-                        WebParser.getHtmlElement(pageSource, "&gdaKey=", "&post", out key);
+                        WebParser.getHtmlElement(pageSource, "&gdaKey=", "&post", ref key);
 
                         if (!string.IsNullOrEmpty(mediaUri) && !string.IsNullOrEmpty(key))
                         {
@@ -148,7 +148,7 @@ namespace ParserLib.VideoHosts
                         }
 
                         bool hdExist = false;
-                        WebParser.isExpressionExist(pageSource, "highDefinitionMP4", out hdExist);
+                        WebParser.isExpressionExist(pageSource, "highDefinitionMP4", ref hdExist);
 
                         if (hdExist)
                         {
@@ -157,10 +157,10 @@ namespace ParserLib.VideoHosts
 
                             // Takes only the page text between the HD marker and the next
                             // "mediaURL=" and decodes it to find the HD file and key.
-                            WebParser.getHtmlElement(pageSource, "highDefinitionMP4", "mediaURL=", out mediaUri);
-                            HexProcessor.fromUTF8toString(mediaUri, out mediaUri);
-                            WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", out regURI);
-                            WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", out regKey);
+                            WebParser.getHtmlElement(pageSource, "highDefinitionMP4", "mediaURL=", ref mediaUri);
+                            HexProcessor.fromUTF8toString(mediaUri, ref mediaUri);
+                            WebParser.getHtmlElement(mediaUri, "\\/ItemFiles\\/", "\",\"", ref regURI);
+                            WebParser.getHtmlElement(mediaUri, "key\":\"", "\"}", ref regKey);
 
                             if (!string.IsNullOrEmpty(regURI) && !string.IsNullOrEmpty(regKey))
                             {
@@ -195,7 +195,7 @@ namespace ParserLib.VideoHosts
                             mInfo.Proxy.ProxyLogin,
                             mInfo.Proxy.ProxyPassword,
                             mInfo.Cookie.Cookies,
-                            out res))
+                            ref res))
                         {
                             qInfo.FileSize = res;
                         }

@@ -57,7 +57,7 @@ namespace ParserLib.VideoHosts
             mInfo.Title = GetTitle(request);
 
             string thumbnail = string.Empty;
-            WebParser.getHtmlElement(request, "thumbnail\"\t\t\t: \"", "\"", out thumbnail);
+            WebParser.getHtmlElement(request, "thumbnail\"\t\t\t: \"", "\"", ref thumbnail);
             if( !String.IsNullOrEmpty( thumbnail ))
             {
                 mInfo.ThumbUrl = thumbnail;
@@ -105,7 +105,7 @@ namespace ParserLib.VideoHosts
                     mInfo.Proxy.ProxyLogin,
                     mInfo.Proxy.ProxyPassword,
                     mInfo.Cookie.Cookies,
-                    out res))
+                    ref res))
                 {
                     qInfo.FileSize = res;
                 }

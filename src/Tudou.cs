@@ -36,16 +36,16 @@ namespace ParserLib.VideoHosts
 
 
             string title = string.Empty;
-            WebParser.getHtmlElement(pageSource, "<title>", "</title>", out title);
+            WebParser.getHtmlElement(pageSource, "<title>", "</title>", ref title);
             mInfo.Title = title;
 
             string thumb = string.Empty;
-            WebParser.getHtmlElement(pageSource, ",pic: '", "'", out thumb);
+            WebParser.getHtmlElement(pageSource, ",pic: '", "'", ref thumb);
             mInfo.ThumbUrl = thumb;
 
             // pageSource is overwritten with just the segs block, so later searches for the page
             // no longer see the full HTML.
-            WebParser.getHtmlElement(pageSource, "segs:", "oid", out pageSource);
+            WebParser.getHtmlElement(pageSource, "segs:", "oid", ref pageSource);
             string[] split = pageSource.Split(new string[] { "\"k\"" }, StringSplitOptions.None);
 
             List<string> VideoMediaReferers = new List<string>();
@@ -58,7 +58,7 @@ namespace ParserLib.VideoHosts
                 if (i != 0)
                 {
                     // The id is the value between the colon after "k" and the next comma.
-                    WebParser.getHtmlElement(split[i], ":", ",", out videoUrlId);
+                    WebParser.getHtmlElement(split[i], ":", ",", ref videoUrlId);
                     VideoMediaReferers.Add("http://v2.tudou.com/f?id=" + videoUrlId);
                 }
             }
@@ -85,7 +85,7 @@ namespace ParserLib.VideoHosts
                 mInfo.Cookie.Cookies = cc;
 
 
-                WebParser.getHtmlElement(pageSource, ">", "<", out reurectUrlId);
+                WebParser.getHtmlElement(pageSource, ">", "<", ref reurectUrlId);
                 videoQi = new CommonLib.QualityInfo();
                 videoQi.ContainetType = CommonLib.ContainerType.FLV;
                 videoQi.QualityType = getType(reurectUrlId);
@@ -110,7 +110,7 @@ namespace ParserLib.VideoHosts
                     mInfo.Proxy.ProxyLogin,
                     mInfo.Proxy.ProxyPassword,
                     mInfo.Cookie.Cookies,
-                    out res))
+                    ref res))
                 {
                     qInfo.FileSize = res;
                 }

@@ -11,7 +11,7 @@ namespace ParserLib
     /// Maps a page address to the handler for its video site; each call returns a new handler
     /// instance.
     /// </summary>
-    internal static class HosterFactory
+    public static class HosterFactory
     {
         /// <summary>
         /// Throws InputArgumentException on null or empty input and HostNotSupportedException when
