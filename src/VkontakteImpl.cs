@@ -107,9 +107,11 @@ namespace ParserLib.VideoHosts
             }
 
             // The caller gets back, through ref, a new MediaInfo that holds only the extracted
-            // link, an empty quality list and new cookies.
+            // link, the caller's proxy, an empty quality list and new cookies.
+            ProxyInfo proxy = mInfo.Proxy;
             mInfo = new MediaInfo();
             mInfo.PageUrl = youtubeUrl;
+            mInfo.Proxy = proxy;
             mInfo.QualityInfos = new List<QualityInfo>();
             mInfo.Cookie = new CookieInfo();
             mInfo.Cookie.Cookies = new CookieContainer();
