@@ -110,12 +110,8 @@ namespace ParserLib.VideoHosts
         /// </summary>
         private static XmlDocument loadXml(String source)
         {
-            XmlDocument document = new XmlDocument();
-            try
-            {
-                document.LoadXml(source);
-            }
-            catch (XmlException)
+            XmlDocument document = WebParser.readXml(source);
+            if (document == null)
             {
                 throw new ParsingException();
             }

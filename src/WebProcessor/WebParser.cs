@@ -132,6 +132,14 @@ namespace WebProcessor
             string source = null;
             if (!DownloadProcessor.download(url, WebRequest.DefaultWebProxy, null, ref cookies, ref source))
                 return null;
+            return readXml(source);
+        }
+
+        /// <summary>
+        /// Loads the text as an XML document; null when it is not XML.
+        /// </summary>
+        internal static XmlDocument readXml(string source)
+        {
             try
             {
                 XmlDocument document = new XmlDocument();
