@@ -68,10 +68,10 @@ namespace ParserLib.VideoHosts
                     {
                         if (!string.IsNullOrEmpty(appImgSrc) && appImgSrc.Contains("youtube"))
                         {
-                            // The first path segment of exactly 11 letters or digits is taken as
+                            // The first path segment of exactly 11 id characters is taken as
                             // the video id. With no match the group is empty, so the check below
                             // also covers a failed match.
-                            Match m = Regex.Match(appImgSrc, "/([a-zA-Z0-9]{11})/");
+                            Match m = Regex.Match(appImgSrc, "/([a-zA-Z0-9_-]{11})/");
                             if (!string.IsNullOrEmpty(m.Groups[1].ToString()))
                             {
                                 mInfo.RedirectUrl = string.Format("http://www.youtube.com/watch?v={0}", m.Groups[1].ToString());

@@ -74,9 +74,8 @@ namespace ParserLib.VideoHosts
 
             // http://is4.myvideo.de/de/thumbs/12_005_968_83/vid/3286456_l.jpg -> http://is4.myvideo.de/de/movie/vid/3286456.flv
             String mediaUrl = thumbUrl.Replace("/thumbs", "");
-            // Replaces "_" plus digits plus ".jpg"; a suffix like "_l.jpg" has no digits and is
-            // left unchanged.
-            Regex reg = new Regex(@"_\d+\.jpg");
+            // Replaces "_" plus the size suffix (letters or digits) plus ".jpg".
+            Regex reg = new Regex(@"_[a-zA-Z0-9]+\.jpg");
             mediaUrl = reg.Replace(mediaUrl, ".flv");
 
             QualityInfo qInfo = new QualityInfo();

@@ -22,10 +22,7 @@ namespace ParserLib.VideoHosts
         public Boolean Login(ref MediaInfo mInfo)
         {
             Boolean isSessionKeyExist = false;
-            String query = String.Format("next_url=&mail={0}&password={1}&login.x=0&login.y=0", mInfo.Login.Login, mInfo.Login.Password);
-            // Only '@' is encoded; other reserved characters in the mail or password go into the
-            // form body raw.
-            query = query.Replace("@", "%40");            
+            String query = String.Format("next_url=&mail={0}&password={1}&login.x=0&login.y=0", Uri.EscapeDataString(mInfo.Login.Login ?? String.Empty), Uri.EscapeDataString(mInfo.Login.Password ?? String.Empty));
 
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(LOGIN_URL);
             webRequest.CookieContainer = new CookieContainer();

@@ -224,11 +224,9 @@ namespace ParserLib.VideoHosts
 
         private string GetTitle(string request)
         {
-            // The title is unescaped before splitting, so an escaped quote inside it would cut the
-            // title short.
+            // The title is cut at the quotes before it is unescaped, so an escaped quote stays in it.
             string s = Regex.Match(request, @".*?\""vodTitle\"".*?:(.+)\""thumbnail\""", RegexOptions.Singleline).Groups[1].ToString();
-            s = Uri.UnescapeDataString(s);
-            return s.Split('\"')[1];
+            return Uri.UnescapeDataString(s.Split('\"')[1]);
         }
 
         private void UpdateUrlBase(ref string urlBase, QualityUrlProperties qProp)

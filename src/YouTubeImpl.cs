@@ -547,9 +547,8 @@ namespace ParserLib.VideoHosts
             Match matches1 = Regex.Match(url, @"youtube.com/user.+?([a-zA-Z0-9_-]+)$");
             Match matches1_2 = Regex.Match(url, @"youtube.com/.+?#p/u.+?([a-zA-Z0-9_-]+)$");
             Match matches2 = Regex.Match(url, @"v=([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/watch?v=ZGt4ZXL_EAY
-            // The embed form needs a '?' after the id. A bare ".../embed/ID" link does not match
-            // and yields null.
-            Match matches3 = Regex.Match(url, @"embed/([a-zA-Z0-9_-]+)\?");//for example - http://www.youtube.com/embed/0aLxiSxtZi4?fs=1&amp;hl=pl_PL
+            // The embed form takes the id whether or not a '?' follows it.
+            Match matches3 = Regex.Match(url, @"embed/([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/embed/0aLxiSxtZi4?fs=1&amp;hl=pl_PL
             if (matches1.Success)
             {
                 videoKey = matches1.Groups[1].ToString();
@@ -964,8 +963,8 @@ namespace ParserLib.VideoHosts
         /// <param name="videoKey">video key</param>
         private void rss(ref MediaInfo mInfo, string htmlDocument, string videoKey)
         {
-            // get_video_info returns a form-encoded document. It is unescaped once in full before
-            // the title, length and thumbnail are read out of it.
+            // get_video_info returns a form-encoded document. rssMetadata decodes each field it
+            // reads, so the reply is split as it came.
             string url = "http://www.youtube.com/get_video_info?video_id="+ videoKey + "&el=info&sts=15920";
             string rssDocument = null;
             CookieContainer cookie = mInfo.Cookie.Cookies; bool isOk = DownloadProcessor.requestSource(url, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref rssDocument);
@@ -974,11 +973,9 @@ namespace ParserLib.VideoHosts
                 throw new ParsingException();
             }
 
-            rssDocument = Uri.UnescapeDataString(rssDocument);
             //вот тут он ставит куки!!!!!!!!!!!!!!!!!!!!!!!!!
             mInfo.Cookie.Cookies = cookie;
 
-            // This check comes after the unescape, so an empty reply is only caught here.
             if (string.IsNullOrEmpty(rssDocument))
             {
                 throw new ParsingException();

@@ -27,7 +27,7 @@ namespace ParserLib.Tests
         public void Pandora()
         {
             MediaInfo m = Sites.Parse("http://channel.pandora.tv/channel/video.ptv?ch_userid=sampleuser&prgid=12345678");
-            Sites.AssertStreams(m, "Sample Pandora Video",
+            Sites.AssertStreams(m, "Sample \"Pandora\" Video",
                 "HD FLV 25 http://trans-idx.tvii.com/flvchmt.pandora.tv/hd/sampleuser/12345678.flv?k=h1&ms=0",
                 "High FLV 26 http://trans-idx.tvii.com/flvorgx.pandora.tv/sd/sampleuser/12345678.flv?k=s1&ms=0",
                 "Medium FLV 27 http://trans-idx.tvii.com/flvchmt.pandora.tv/vld/sampleuser/12345678.flv?k=v1&ms=0");

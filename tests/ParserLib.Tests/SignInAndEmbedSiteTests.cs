@@ -25,7 +25,7 @@ namespace ParserLib.Tests
         {
             MediaInfo m = Sites.Prepare("http://apps.facebook.com/sampleapp/");
             Assert.Throws<ContentFromOtherSiteExtension>(() => HosterFactory.createHoster(m.PageUrl).parse(ref m));
-            Assert.Equal("http://www.youtube.com/watch?v=SaMpLeVid01", m.RedirectUrl);
+            Assert.Equal("http://www.youtube.com/watch?v=SaMpLe-Vi_1", m.RedirectUrl);
         }
 
         [Fact]
@@ -67,8 +67,8 @@ namespace ParserLib.Tests
         [Fact]
         public void MetacafeYouTubeItem()
         {
-            MediaInfo m = Sites.Parse("http://www.metacafe.com/watch/yt-SaMpLeVid01/sample_youtube_video/");
-            Assert.Equal("http://www.youtube.com/watch?v=SaMpLeVid01", m.RedirectUrl);
+            MediaInfo m = Sites.Parse("http://www.metacafe.com/watch/yt-SaMpLe-Vi_1/sample_youtube_video/");
+            Assert.Equal("http://www.youtube.com/watch?v=SaMpLe-Vi_1", m.RedirectUrl);
             Sites.AssertStreams(m, YouTubeTests.Title, YouTubeTests.Streams);
         }
 
@@ -108,7 +108,7 @@ namespace ParserLib.Tests
         [Fact]
         public void NicovideoSignsInAndListsItsStream()
         {
-            MediaInfo m = Sites.Parse("http://www.nicovideo.jp/watch/sm1000001", "sampleuser@example.com", "samplepass");
+            MediaInfo m = Sites.Parse("http://www.nicovideo.jp/watch/sm1000001", "sampleuser@example.com", "sample+pass&50%=");
             Sites.AssertStreams(m, "Sample Nicovideo video", "Normal MP4 41 http://smile-com00.nicovideo.jp/smile?m=1000001.12345");
             Assert.Equal(30, Constants.MAX_CHUNK_COUNT);
             Assert.Equal(DownloadMethodType.Chunked, Constants.DOWNLOAD_METHOD_TYPE);
