@@ -1,6 +1,7 @@
 using CommonLib;
 using System;
 using System.Net;
+using System.Text.RegularExpressions;
 using WebProcessor;
 
 namespace ParserLib.VideoHosts
@@ -34,8 +35,8 @@ namespace ParserLib.VideoHosts
             WebParser.getHtmlElement(source, "poster=\"", "\"", ref thumbUrl);
             mInfo.ThumbUrl = thumbUrl;
 
-            String mediaUrl = String.Empty;
-            WebParser.getHtmlElement(source, "<source src=\"", "\" type=\"video/mp4\"", ref mediaUrl);
+            // The src of the source tag whose type is video/mp4; other types may come before it.
+            String mediaUrl = Regex.Match(source, "<source src=\"([^\"]*)\" type=\"video/mp4\"").Groups[1].Value;
 
             if (String.IsNullOrEmpty(mediaUrl))
             {

@@ -28,9 +28,9 @@ namespace ParserLib.VideoHosts
 
             String title = String.Empty;
             WebParser.getHtmlElement(source, "\"video_title\":\"", "\"", ref title);
-            mInfo.Title = title;
-
             // JSON writes "/" as "\/".
+            mInfo.Title = title.Replace("\\/", "/");
+
             String thumbUrl = String.Empty;
             WebParser.getHtmlElement(source, "\"image_url\":\"", "\"", ref thumbUrl);
             mInfo.ThumbUrl = thumbUrl.Replace("\\/", "/");

@@ -35,11 +35,15 @@ namespace ParserLib.VideoHosts
             WebParser.getHtmlElement(source, "og:image\" content=\"", "\"", ref thumbUrl);
             mInfo.ThumbUrl = thumbUrl;
 
-            // The link is the flashvars' percent-encoded "file" value, up to the next '&'.
+            // The link is the flashvars' percent-encoded "file" value, up to the next '&', or to the
+            // flashvars' closing quote when it is the last one.
             String flashvars = String.Empty;
             WebParser.getHtmlElement(source, "flashvars", ">", ref flashvars);
             String mediaUrl = String.Empty;
-            WebParser.getHtmlElement(flashvars, "file=", "&", ref mediaUrl);
+            if (!WebParser.getHtmlElement(flashvars, "file=", "&", ref mediaUrl))
+            {
+                WebParser.getHtmlElement(flashvars, "file=", "\"", ref mediaUrl);
+            }
             if (String.IsNullOrEmpty(mediaUrl))
             {
                 throw new ParsingException();

@@ -43,7 +43,7 @@ namespace ParserLib.VideoHosts
             }
 
             QualityInfo qInfo = new QualityInfo();
-            qInfo.ContainetType = mediaUrl.EndsWith(".mp4") ? ContainerType.MP4 : ContainerType.FLV;
+            qInfo.ContainetType = mediaUrl.Contains(".mp4") ? ContainerType.MP4 : ContainerType.FLV;
             qInfo.QualityType = "Normal";
             qInfo.MediaUrl = mediaUrl;
             mInfo.QualityInfos.Add(qInfo);

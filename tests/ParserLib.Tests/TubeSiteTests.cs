@@ -37,7 +37,7 @@ namespace ParserLib.Tests
         public void Tube8()
         {
             MediaInfo mInfo = Sites.Parse("http://www.tube8.com/category/title/123456/");
-            Sites.AssertStreams(mInfo, "Sample Tube8 Video",
+            Sites.AssertStreams(mInfo, "Sample Tube8 Video part 1 / part 2",
                 "Normal MP4 29 http://cdn.tube8.com/videos/123456.mp4",
                 "High MP4 30 http://cdn.tube8.com/videos/123456_480p.mp4");
             Assert.Equal("http://img.tube8.com/thumbs/123456.jpg", mInfo.ThumbUrl);
@@ -47,7 +47,7 @@ namespace ParserLib.Tests
         public void Pornhub()
         {
             MediaInfo mInfo = Sites.Parse("http://www.pornhub.com/view_video.php?viewkey=abc123");
-            Sites.AssertStreams(mInfo, "Sample Pornhub Video",
+            Sites.AssertStreams(mInfo, "Sample Pornhub Video part 1 / part 2",
                 "Low MP4 31 http://cdn.pornhub.com/videos/abc123_240p.mp4",
                 "Normal MP4 32 http://cdn.pornhub.com/videos/abc123_480p.mp4",
                 "High MP4 33 http://cdn.pornhub.com/videos/abc123_720p.mp4");
@@ -69,7 +69,7 @@ namespace ParserLib.Tests
         {
             MediaInfo mInfo = Sites.Parse("http://xhamster.com/movies/123456/title.html");
             Sites.AssertStreams(mInfo, "Sample xHamster Video",
-                "Normal MP4 35 http://cdn.xhamster.com/videos/123456.mp4");
+                "Normal MP4 35 http://cdn.xhamster.com/videos/123456.mp4?start=0&key=5d");
             Assert.Equal("http://img.xhamster.com/thumbs/123456.jpg", mInfo.ThumbUrl);
         }
     }

@@ -27,7 +27,7 @@ namespace ParserLib.Tests
         [Fact]
         public void Fc2JoinsFilepathAndMidFromInfoReply()
         {
-            MediaInfo mInfo = Sites.Parse("http://video.fc2.com/content/20130101AbCdEf");
+            MediaInfo mInfo = Sites.Parse("http://video.fc2.com/content/20130101AbCdEf/");
             Sites.AssertStreams(mInfo, "Sample FC2 Video",
                 "Normal FLV 27 http://flv.fc2.com/up/20130101AbCdEf.flv?mid=5f3e2a");
         }
