@@ -302,8 +302,8 @@ namespace ParserLib.VideoHosts
                 Match match1 = Regex.Match(fuckingFbPage, @"(<form.+?id=""login_form"".+?</form>)", RegexOptions.Singleline);
                 fuckingFbPageHtml = match1.Groups[1].ToString();
 
-                fuckingFbPageHtml = Regex.Replace(fuckingFbPageHtml, "<input type=\"text\"(.+?)id=\"email\"(.+?)value=\"\"", "<input type=\"text\"$1id=\"email\"$1name=\"email\"$1value=\"" + mInfo.Login.Login + "\"", RegexOptions.Singleline);
-                fuckingFbPageHtml = Regex.Replace(fuckingFbPageHtml, "<input type=\"password\"(.+?)id=\"pass\"(.+?)value=\"\"", "<input type=\"password\"$1id=\"pass\"$1name=\"pass\"$1value=\"" + mInfo.Login.Password + "\"", RegexOptions.Singleline);
+                fuckingFbPageHtml = Regex.Replace(fuckingFbPageHtml, "<input type=\"text\"(.+?)id=\"email\"(.+?)value=\"\"", "<input type=\"text\"$1id=\"email\"$1name=\"email\"$1value=\"" + mInfo.Login.Login.Replace("$", "$$") + "\"", RegexOptions.Singleline);
+                fuckingFbPageHtml = Regex.Replace(fuckingFbPageHtml, "<input type=\"password\"(.+?)id=\"pass\"(.+?)value=\"\"", "<input type=\"password\"$1id=\"pass\"$1name=\"pass\"$1value=\"" + mInfo.Login.Password.Replace("$", "$$") + "\"", RegexOptions.Singleline);
 
                 match1 = Regex.Match(fuckingFbPageHtml, @"action=""(.+?)""");
                 string url = null;

@@ -168,7 +168,7 @@ namespace ParserLib.VideoHosts
                                 {
                                     ContainetType = CommonLib.ContainerType.MP4,
                                     QualityType = "High",
-                                    MediaUrl = "http://v.mccont.com/ItemFiles/" + regURI + "?__gda__=" + regKey
+                                    MediaUrl = "http://v.mccont.com/ItemFiles/" + regURI + "?" + regKey.Replace("\",\"value\":\"", "=")
                                 };
 
                                 mInfo.QualityInfos.Add(o);

@@ -65,8 +65,8 @@ namespace ParserLib.VideoHosts
 
             // <b>L&auml;nge</b>:<span content="PT2M11S"><span itemprop="duration">2:11</span></span><br>
             String duration = String.Empty;
-            // Looks for the literal "Länge " text before the next tag.
-            WebParser.getHtmlElement(source, "Länge ", "</", ref duration);
+            // Reads the duration span that follows the label, up to the next tag.
+            WebParser.getHtmlElement(source, "<span itemprop=\"duration\">", "</", ref duration);
             if (!string.IsNullOrEmpty(duration))
             {
                 mInfo.Duration = (int)WebParser.totalSeconds(duration);

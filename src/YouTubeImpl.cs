@@ -818,7 +818,8 @@ namespace ParserLib.VideoHosts
         /// <param name="mInfo">The m info.</param>
         private void login(ref MediaInfo mInfo)
         {
-            this.loginToYouTube(mInfo.Login.Login, mInfo.Login.Password, ref mInfo);
+            if (!this.loginToYouTube(mInfo.Login.Login, mInfo.Login.Password, ref mInfo))
+                throw new LoginException();
         }
 
         /// <summary>

@@ -38,6 +38,7 @@ namespace ParserLib.Tests
         {
             MediaInfo m = Sites.Parse("http://www.myvideo.de/watch/8765432");
             Sites.AssertStreams(m, "Sample MyVideo Clip", "Normal FLV 25 http://is5.myvideo.de/de/movie8/c9/8765432.flv");
+            Assert.Equal(131, m.Duration);
         }
 
         [Fact]

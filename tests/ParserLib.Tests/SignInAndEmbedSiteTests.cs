@@ -18,6 +18,9 @@ namespace ParserLib.Tests
                 "Normal MP4 25 http://video.ak.fbcdn.net/10150000000000001_sd.mp4",
                 "Best MP4 26 http://video.ak.fbcdn.net/10150000000000001_hd.mp4");
             Assert.Equal("100000000000001", m.Cookie.Cookies.GetCookies(new Uri("https://www.facebook.com/"))["c_user"].Value);
+            // A password with a "$1" in it is posted as it is.
+            m = Sites.Parse("http://www.facebook.com/video/video.php?v=10150000000000001", "dollar@example.com", "pa$1ss");
+            Assert.NotNull(m.Cookie.Cookies.GetCookies(new Uri("https://www.facebook.com/"))["c_user"]);
         }
 
         [Fact]
