@@ -38,16 +38,18 @@ namespace ParserLib.VideoHosts
             byte[] buffer = Encoding.ASCII.GetBytes(query);
             webRequest.ContentLength = buffer.Length;
 
-            Stream stream = webRequest.GetRequestStream();
-            stream.Write(buffer, 0, buffer.Length);
-            stream.Close();
+            using (Stream stream = webRequest.GetRequestStream())
+            {
+                stream.Write(buffer, 0, buffer.Length);
+            }
 
             HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
 
-            StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-            // The body is read only to drain the response; its content is not used.
-            reader.ReadToEnd();
-            reader.Close();
+            using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
+            {
+                // The body is read only to drain the response; its content is not used.
+                reader.ReadToEnd();
+            }
 
             CookieCollection cookies = webResponse.Cookies;
             CookieCollection goodCookies = new CookieCollection();

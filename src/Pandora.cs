@@ -136,12 +136,13 @@ namespace ParserLib.VideoHosts
         {
             WebRequest req = System.Net.WebRequest.Create("http://channel.pandora.tv/video/php/php.player.query.php?"
                 + prgid + "&" + userid + "&HIT=off&player=channel&count=on&dummy=70615");
-            WebResponse resp = req.GetResponse();
-            Stream resStream = resp.GetResponseStream();
-            StreamReader reader = new StreamReader(resStream);
-            // Returns the whole player response text; the reader and response are not disposed
-            // here.
-            return reader.ReadToEnd();
+            using (WebResponse resp = req.GetResponse())
+            using (Stream resStream = resp.GetResponseStream())
+            using (StreamReader reader = new StreamReader(resStream))
+            {
+                // Returns the whole player response text.
+                return reader.ReadToEnd();
+            }
         }
 
         private List<string> GetQualityUrls(string request)

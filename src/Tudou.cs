@@ -93,14 +93,13 @@ namespace ParserLib.VideoHosts
                 mInfo.QualityInfos.Add(videoQi);
             }
             
-            // Stops at the first empty URL because removing while enumerating would invalidate the
-            // enumerator.
-            foreach (CommonLib.QualityInfo qInfo in mInfo.QualityInfos)
+            // A copy is walked, so every empty URL is removed and the loop goes on to the rest.
+            foreach (CommonLib.QualityInfo qInfo in mInfo.QualityInfos.ToArray())
             {
                 if (string.IsNullOrEmpty(qInfo.MediaUrl))
                 {
                     mInfo.QualityInfos.Remove(qInfo);
-                    break;
+                    continue;
                 }
 
                 int res = 0;

@@ -189,12 +189,13 @@ namespace ParserLib.VideoHosts
                 }
             }
 
-            foreach (QualityInfo qInfo in mInfo.QualityInfos)
+            // A copy is walked, so an empty entry is removed and the loop goes on to the rest.
+            foreach (QualityInfo qInfo in mInfo.QualityInfos.ToArray())
             {
                 if (string.IsNullOrEmpty(qInfo.MediaUrl))
                 {
                     mInfo.QualityInfos.Remove(qInfo);
-                    break;
+                    continue;
                 }
 
                 int length = 0;
