@@ -89,10 +89,10 @@ namespace ParserLib.VideoHosts
             CookieContainer _cookies = mInfo.Cookie.Cookies;
 
             String source = String.Empty;
-            String url = String.Empty;
+            String videoId = String.Empty;
             // Login runs before the page request so the page and API calls carry the new session
             // cookies.
-            Boolean flag = Login(ref mInfo);
+            Boolean isLoggedIn = Login(ref mInfo);
 
             if (!DownloadProcessor.requestSource(mInfo.PageUrl,
                                             mInfo.Proxy.ProxyUrl,
@@ -110,12 +110,12 @@ namespace ParserLib.VideoHosts
             {
                 // The id is everything after "watch/", query string included; without "watch/" it
                 // stays empty and getflv gets no id.
-                url = mInfo.PageUrl.Substring(mInfo.PageUrl.IndexOf("watch/") + "watch/".Length);
+                videoId = mInfo.PageUrl.Substring(mInfo.PageUrl.IndexOf("watch/") + "watch/".Length);
             }
 
-            if (flag)
+            if (isLoggedIn)
             {
-                String videoVarsUrl = String.Format("http://www.nicovideo.jp/api/getflv/{0}?as3=1", url);
+                String videoVarsUrl = String.Format("http://www.nicovideo.jp/api/getflv/{0}?as3=1", videoId);
 
                 if (!DownloadProcessor.requestSource(videoVarsUrl,
                                             mInfo.Proxy.ProxyUrl,
