@@ -53,16 +53,16 @@ namespace ParserLib.VideoHosts
             // Each id is kept as a whole "name=value" pair so it can be placed straight into the
             // query string.
             ParseUrl(mInfo.PageUrl, ref userid, ref prgid);
-            string request = GetRequest(userid, prgid);
-            mInfo.Title = GetTitle(request);
+            string playerResponse = GetPlayerResponse(userid, prgid);
+            mInfo.Title = GetTitle(playerResponse);
 
             string thumbnail = string.Empty;
-            WebParser.getHtmlElement(request, "thumbnail\"\t\t\t: \"", "\"", ref thumbnail);
+            WebParser.getHtmlElement(playerResponse, "thumbnail\"\t\t\t: \"", "\"", ref thumbnail);
             if( !String.IsNullOrEmpty( thumbnail ))
             {
                 mInfo.ThumbUrl = thumbnail;
             }
-            List<string> qualityUrls = GetQualityUrls(request);
+            List<string> qualityUrls = GetQualityUrls(playerResponse);
 
             foreach (string url in qualityUrls)
             {
@@ -132,9 +132,9 @@ namespace ParserLib.VideoHosts
             }
         }
 
-        private string GetRequest(string userid, string prgid)
+        private string GetPlayerResponse(string userid, string prgid)
         {
-            WebRequest req = System.Net.WebRequest.Create("http://channel.pandora.tv/video/php/php.player.query.php?"
+            WebRequest req = WebRequest.Create("http://channel.pandora.tv/video/php/php.player.query.php?"
                 + prgid + "&" + userid + "&HIT=off&player=channel&count=on&dummy=70615");
             using (WebResponse resp = req.GetResponse())
             using (Stream resStream = resp.GetResponseStream())
@@ -145,43 +145,40 @@ namespace ParserLib.VideoHosts
             }
         }
 
-        private List<string> GetQualityUrls(string request)
+        private List<string> GetQualityUrls(string playerResponse)
         {
-            List<QualityUrlProperties> qualityUrlProps = GetQualityUrlProperties(request);
+            List<QualityUrlProperties> qualityUrlProps = GetQualityUrlProperties(playerResponse);
             List<string> qualityUrls = new List<string>();
             qualityUrlProps.ForEach(q =>
             {
-                string url = MakeQualityUrl(request, q);
-                qualityUrls.Add(url);
+                qualityUrls.Add(MakeQualityUrl(playerResponse, q));
             });
             return qualityUrls;
         }
 
-        private List<QualityUrlProperties> GetQualityUrlProperties(string request)
+        private List<QualityUrlProperties> GetQualityUrlProperties(string playerResponse)
         {
             // Takes everything after the "limelight" key and its colon, then the first {...} body,
             // whose comma-separated "a":"b" pairs describe the qualities.
-            string s = Regex.Match(request, @".*?\""limelight\"".*?:(.+)", RegexOptions.Singleline).Groups[1].ToString();
+            string s = Regex.Match(playerResponse, @".*?\""limelight\"".*?:(.+)", RegexOptions.Singleline).Groups[1].ToString();
             s = s.Split(new char[] { '{', '}' })[1];
             string[] urlProps = s.Split(',');
 
             List<QualityUrlProperties> qualityUrlProps = new List<QualityUrlProperties>();
             foreach (string urlProp in urlProps)
             {
-                // For a pair "sd":"x", index 1 is sd and index 3 is x; quality is passed as the
-                // constructor's url argument and url as its quality argument, so Url holds the
-                // name before the colon.
-                string quality = urlProp.Split('\"')[3];
-                string url = urlProp.Split('\"')[1];
-                qualityUrlProps.Add(new QualityUrlProperties(quality, url));
+                // For a pair "sd":"x", index 1 is the quality sd and index 3 is its url part x.
+                string url = urlProp.Split('\"')[3];
+                string quality = urlProp.Split('\"')[1];
+                qualityUrlProps.Add(new QualityUrlProperties(url, quality));
             }
 
             return qualityUrlProps;
         }
 
-        private string MakeQualityUrl(string request, QualityUrlProperties qProp)
+        private string MakeQualityUrl(string playerResponse, QualityUrlProperties qProp)
         {
-            string urlBase = GetUrlBase(request);
+            string urlBase = GetUrlBase(playerResponse);
             UpdateUrlBase(ref urlBase, qProp);
             // The same base is rebuilt for every quality, so GetUrlBase runs once per entry.
             return urlBase + qProp.Url + "&ms=0";
@@ -211,11 +208,11 @@ namespace ParserLib.VideoHosts
             }
         }
 
-        private string GetUrlBase(string request)
+        private string GetUrlBase(string playerResponse)
         {
             // Takes the first quoted value after the "vodUrl" key, up to the "filesize" key, and
             // appends '?' so the quality part becomes the query.
-            string s = Regex.Match(request, @".*?\""vodUrl\"".*?:(.+)\""filesize\""", RegexOptions.Singleline).Groups[1].ToString();
+            string s = Regex.Match(playerResponse, @".*?\""vodUrl\"".*?:(.+)\""filesize\""", RegexOptions.Singleline).Groups[1].ToString();
             string[] url = s.Split('\"');
             string urlBase = url[1] + "?";
             // Prefixes the host with the trans-idx.tvii.com path by rewriting the scheme prefix;
@@ -223,10 +220,10 @@ namespace ParserLib.VideoHosts
             return urlBase.Replace("http://", "http://trans-idx.tvii.com/");
         }
 
-        private string GetTitle(string request)
+        private string GetTitle(string playerResponse)
         {
             // The title is cut at the quotes before it is unescaped, so an escaped quote stays in it.
-            string s = Regex.Match(request, @".*?\""vodTitle\"".*?:(.+)\""thumbnail\""", RegexOptions.Singleline).Groups[1].ToString();
+            string s = Regex.Match(playerResponse, @".*?\""vodTitle\"".*?:(.+)\""thumbnail\""", RegexOptions.Singleline).Groups[1].ToString();
             return Uri.UnescapeDataString(s.Split('\"')[1]);
         }
 
