@@ -63,7 +63,7 @@ namespace ParserLib.VideoHosts
                 }
             }
 
-            string reurectUrlId = string.Empty;
+            string mediaUrl = string.Empty;
 
             CommonLib.QualityInfo videoQi = null;
             foreach (string vUrl in VideoMediaReferers)
@@ -85,11 +85,11 @@ namespace ParserLib.VideoHosts
                 mInfo.Cookie.Cookies = cc;
 
 
-                WebParser.getHtmlElement(pageSource, ">", "<", ref reurectUrlId);
+                WebParser.getHtmlElement(pageSource, ">", "<", ref mediaUrl);
                 videoQi = new CommonLib.QualityInfo();
                 videoQi.ContainetType = CommonLib.ContainerType.FLV;
-                videoQi.QualityType = getType(reurectUrlId);
-                videoQi.MediaUrl = reurectUrlId;
+                videoQi.QualityType = getType(mediaUrl);
+                videoQi.MediaUrl = mediaUrl;
                 mInfo.QualityInfos.Add(videoQi);
             }
             

@@ -154,51 +154,51 @@ namespace ParserLib.VideoHosts
             // merely ends in "hd=" is not taken.
             vkVars.hd = parseFlashVar(htmlDocument, ";hd=", "&amp;");
 
-            QualityInfo videoInfoLow = null;
+            QualityInfo videoInfo = null;
             string url = string.Empty;
             if (!string.IsNullOrEmpty(url = GetPathToFlv(vkVars)))
             {
-                videoInfoLow = new QualityInfo();
+                videoInfo = new QualityInfo();
                 // The container type is MP4 when "mp4" appears anywhere in the link.
-                videoInfoLow.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
-                videoInfoLow.QualityType = @"Низкое качество";
+                videoInfo.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
+                videoInfo.QualityType = @"Низкое качество";
                 url = url.Replace("userapi.com", "vk.com");
                 url = url.Replace("video", "videos");
-                videoInfoLow.MediaUrl = url;
-                mInfo.QualityInfos.Add(videoInfoLow);
+                videoInfo.MediaUrl = url;
+                mInfo.QualityInfos.Add(videoInfo);
             }
 
             if (!string.IsNullOrEmpty(url = GetPathToHD(vkVars, VkontakteVariables.Resolutions._360)))
             {
-                videoInfoLow = new QualityInfo();
-                videoInfoLow.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
-                videoInfoLow.QualityType = @"Среднее качество";
+                videoInfo = new QualityInfo();
+                videoInfo.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
+                videoInfo.QualityType = @"Среднее качество";
                 url = url.Replace("userapi.com", "vk.com");
                 url = url.Replace("video", "videos");
-                videoInfoLow.MediaUrl = url;
-                mInfo.QualityInfos.Add(videoInfoLow);
+                videoInfo.MediaUrl = url;
+                mInfo.QualityInfos.Add(videoInfo);
             }
 
             if (!string.IsNullOrEmpty(url = GetPathToHD(vkVars, VkontakteVariables.Resolutions._480)))
             {
-                videoInfoLow = new QualityInfo();
-                videoInfoLow.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
-                videoInfoLow.QualityType = @"Высокое качество";
+                videoInfo = new QualityInfo();
+                videoInfo.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
+                videoInfo.QualityType = @"Высокое качество";
                 url = url.Replace("userapi.com", "vk.com");
                 url = url.Replace("video", "videos");
-                videoInfoLow.MediaUrl = url;
-                mInfo.QualityInfos.Add(videoInfoLow);
+                videoInfo.MediaUrl = url;
+                mInfo.QualityInfos.Add(videoInfo);
             }
 
             if (!string.IsNullOrEmpty(url = GetPathToHD(vkVars, VkontakteVariables.Resolutions._720)))
             {
-                videoInfoLow = new QualityInfo();
-                videoInfoLow.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
-                videoInfoLow.QualityType = @"HD качество";
+                videoInfo = new QualityInfo();
+                videoInfo.ContainetType = url.Contains("mp4") ? ContainerType.MP4 : ContainerType.FLV;
+                videoInfo.QualityType = @"HD качество";
                 url = url.Replace("userapi.com", "vk.com");
                 url = url.Replace("video", "videos");
-                videoInfoLow.MediaUrl = url;
-                mInfo.QualityInfos.Add(videoInfoLow);
+                videoInfo.MediaUrl = url;
+                mInfo.QualityInfos.Add(videoInfo);
             }
 
             foreach (QualityInfo qInfo in mInfo.QualityInfos)
