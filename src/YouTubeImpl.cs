@@ -95,7 +95,8 @@ namespace ParserLib.VideoHosts
             string mediaHtmlDocument = null;
             // The cookie container is passed by ref because requestSource may replace it. It is
             // written back below so later requests reuse the session.
-            CookieContainer cookie = mInfo.Cookie.Cookies; bool isOk = DownloadProcessor.requestSource(mInfo.PageUrl, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref mediaHtmlDocument);
+            CookieContainer cookie = mInfo.Cookie.Cookies;
+            bool isOk = DownloadProcessor.requestSource(mInfo.PageUrl, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref mediaHtmlDocument);
 
             if (!isOk)
             {
@@ -103,7 +104,7 @@ namespace ParserLib.VideoHosts
             }
 
             //вот тут он ставит куки!!!!!!!!!!!!!!!!!!!!!!!!!
-            mInfo.Cookie.Cookies = (CookieContainer)cookie;
+            mInfo.Cookie.Cookies = cookie;
 
             try
             {
@@ -545,26 +546,26 @@ namespace ParserLib.VideoHosts
             // The user and channel patterns are tested before "v=". A user-page link whose tail is
             // an id wins even if it also contains a v= parameter. These two patterns take the last
             // run of id characters at the end of the link.
-            Match matches1 = Regex.Match(url, @"youtube.com/user.+?([a-zA-Z0-9_-]+)$");
-            Match matches1_2 = Regex.Match(url, @"youtube.com/.+?#p/u.+?([a-zA-Z0-9_-]+)$");
-            Match matches2 = Regex.Match(url, @"v=([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/watch?v=ZGt4ZXL_EAY
+            Match userMatch = Regex.Match(url, @"youtube.com/user.+?([a-zA-Z0-9_-]+)$");
+            Match channelMatch = Regex.Match(url, @"youtube.com/.+?#p/u.+?([a-zA-Z0-9_-]+)$");
+            Match watchMatch = Regex.Match(url, @"v=([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/watch?v=ZGt4ZXL_EAY
             // The embed form takes the id whether or not a '?' follows it.
-            Match matches3 = Regex.Match(url, @"embed/([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/embed/0aLxiSxtZi4?fs=1&amp;hl=pl_PL
-            if (matches1.Success)
+            Match embedMatch = Regex.Match(url, @"embed/([a-zA-Z0-9_-]+)");//for example - http://www.youtube.com/embed/0aLxiSxtZi4?fs=1&amp;hl=pl_PL
+            if (userMatch.Success)
             {
-                videoKey = matches1.Groups[1].ToString();
+                videoKey = userMatch.Groups[1].ToString();
             }
-            else if (matches1_2.Success)
+            else if (channelMatch.Success)
             {
-                videoKey = matches1_2.Groups[1].ToString();
+                videoKey = channelMatch.Groups[1].ToString();
             }
-            else if (matches2.Success)
+            else if (watchMatch.Success)
             {
-                videoKey = matches2.Groups[1].ToString();
+                videoKey = watchMatch.Groups[1].ToString();
             }
-            else if (matches3.Success)
+            else if (embedMatch.Success)
             {
-                videoKey = matches3.Groups[1].ToString();
+                videoKey = embedMatch.Groups[1].ToString();
             }
 
             return videoKey;
@@ -640,8 +641,8 @@ namespace ParserLib.VideoHosts
             }
 
             string postData = null;
-            MatchCollection matches1 = Regex.Matches(loginForm, @"(<input.*?>)", RegexOptions.Singleline);
-            foreach (Match match in matches1)
+            MatchCollection inputMatches = Regex.Matches(loginForm, @"(<input.*?>)", RegexOptions.Singleline);
+            foreach (Match match in inputMatches)
             {
                 string input = match.Groups[1].ToString();
                 string name = Regex.Match(input, "name=\"(.*?)\"", RegexOptions.Singleline).Groups[1].ToString();
@@ -809,8 +810,7 @@ namespace ParserLib.VideoHosts
             // The form is found by its gaia_loginform id. When no match exists, an empty string
             // comes back and the post carries no fields.
             Match m = Regex.Match(loginPage, @"(<form\s*id=""gaia_loginform"".+?</form>)", RegexOptions.Singleline);
-            string loginForm = m.Groups[1].ToString();
-            return loginForm;
+            return m.Groups[1].ToString();
         }
 
         /// <summary>
@@ -834,7 +834,8 @@ namespace ParserLib.VideoHosts
             bool isRedirected = false;
 
             string responce = null;
-            CookieContainer cookie = mInfo.Cookie.Cookies; bool isOk = DownloadProcessor.requestSource(url, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref responce);
+            CookieContainer cookie = mInfo.Cookie.Cookies;
+            bool isOk = DownloadProcessor.requestSource(url, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref responce);
             if (!isOk)
             {
                 throw new LoginException();
@@ -969,7 +970,8 @@ namespace ParserLib.VideoHosts
             // reads, so the reply is split as it came.
             string url = "http://www.youtube.com/get_video_info?video_id="+ videoKey + "&el=info&sts=15920";
             string rssDocument = null;
-            CookieContainer cookie = mInfo.Cookie.Cookies; bool isOk = DownloadProcessor.requestSource(url, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref rssDocument);
+            CookieContainer cookie = mInfo.Cookie.Cookies;
+            bool isOk = DownloadProcessor.requestSource(url, mInfo.Proxy.ProxyUrl, mInfo.Proxy.ProxyLogin, mInfo.Proxy.ProxyPassword, null, ref cookie, ref rssDocument);
             if (!isOk)
             {
                 throw new ParsingException();
@@ -1002,7 +1004,7 @@ namespace ParserLib.VideoHosts
             List<YouTubeEntry> YouTubeEntries = new List<YouTubeEntry>();
             // Codec lists are quoted and may contain commas. They are removed first so the split
             // on ',' only separates streams.
-            string fmtMapWithoutCodex = System.Text.RegularExpressions.Regex.Replace(fmtMap, @"\+codecs="".*?""", "");
+            string fmtMapWithoutCodex = Regex.Replace(fmtMap, @"\+codecs="".*?""", "");
             string[] entriesA = fmtMapWithoutCodex.Split(',');
             foreach (string entry in entriesA)
             {
@@ -1033,7 +1035,7 @@ namespace ParserLib.VideoHosts
                         case "s":
                             {
                                 var aes = new Aes.AesCrypto();
-                                var decoded = aes.decryptYoutubeSignature((object)parts[1]);
+                                var decoded = aes.decryptYoutubeSignature(parts[1]);
 
                                 ent.Sig = Convert.ToString(decoded);
                             }
@@ -1204,20 +1206,20 @@ namespace ParserLib.VideoHosts
         {
             string metadata = null;
 
-            string metadata2 = null;
+            string alertContent = null;
 
             // Either known player block counts as a playable page. Without one, the alert box
             // decides the error: no alert means NeedLoginException, an alert mentioning UMG means
             // RegionException, and anything else means ParsingException.
             if (!(WebParser.getHtmlElement(htmlDocument, "var swfHTML =", "document.write(swfHTML)", ref metadata) || WebParser.getHtmlElement(htmlDocument, "var featuredVideoMetadata", "playnav.setInitialView('play')", ref metadata)))
             {
-                if (!WebParser.getHtmlElement(htmlDocument, "<div  class=\"yt-alert-content\">", "</div>", ref metadata2))
+                if (!WebParser.getHtmlElement(htmlDocument, "<div  class=\"yt-alert-content\">", "</div>", ref alertContent))
                 {
                     throw new NeedLoginException();
                 }
 
                 bool isUMG = false;
-                WebParser.isExpressionExist(metadata2, "UMG", ref isUMG);
+                WebParser.isExpressionExist(alertContent, "UMG", ref isUMG);
                 if (isUMG)
                 {
                     throw new RegionException();
