@@ -18,7 +18,6 @@ namespace ParserLib.VideoHosts
             CookieContainer _cookies = mInfo.Cookie.Cookies;
 
             String video = String.Empty;
-            String cookie = String.Empty;
 
             QualityInfo qInfo = null;
 

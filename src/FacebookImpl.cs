@@ -189,12 +189,12 @@ namespace ParserLib.VideoHosts
                     if (needLogin)
                         throw new NeedLoginException();
 
-                    throw new System.Exception();
+                    throw new Exception();
                 }
             }
 
             if (string.IsNullOrEmpty(mediapage))
-                throw new System.Exception();
+                throw new Exception();
 
             mediapage = decodeFuckingFacebookEncoding(mediapage);
 
@@ -385,7 +385,7 @@ namespace ParserLib.VideoHosts
                 using (HttpWebResponse r = (HttpWebResponse)request.GetResponse())
                 {
                     mInfo.Cookie.Cookies.Add(r.Cookies);
-                    if ((int)r.StatusCode == 302)
+                    if (r.StatusCode == HttpStatusCode.Redirect)
                     {
                         string newLocation = r.Headers[HttpResponseHeader.Location];
                     }
